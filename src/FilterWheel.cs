@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.IO.Ports;
@@ -53,9 +54,10 @@ namespace ASCOM.OblaRo_Filter_Wheel
 
             try
             {
-                TextReader reader = new StreamReader("OblaRo_Filter_Wheel_Settings.xml");
-                SettingsObject = (Defaults)serializer.Deserialize(reader);
-                reader.Close();
+                using (TextReader reader = new StreamReader("OblaRo_Filter_Wheel_Settings.xml"))
+                {
+                    SettingsObject = (Defaults)serializer.Deserialize(reader);
+                }
             }
             catch (FileNotFoundException)
             {
@@ -245,6 +247,16 @@ namespace ASCOM.OblaRo_Filter_Wheel
                                 ConnectionAttempts--;
                                 continue;
                             }
+                            catch (IOException)
+                            {
+                                // Not the wheel, or the port failed: the port is released before the
+                                // error reaches the caller.
+                                if (port.IsOpen)
+                                    port.Close();
+                                port.Dispose();
+                                port = null;
+                                throw;
+                            }
                             // Reached only after a matching reply, so the loop ends connected.
                             break;
                         }
@@ -307,7 +319,7 @@ namespace ASCOM.OblaRo_Filter_Wheel
 
                     try
                     {
-                        TFromController = Convert.ToDouble(Reply);
+                        TFromController = Convert.ToDouble(Reply, CultureInfo.InvariantCulture);
                     }
                     catch (FormatException)
                     {
@@ -341,7 +353,7 @@ namespace ASCOM.OblaRo_Filter_Wheel
                 if (SendTemp < 0)
                     SendTemp = -SendTemp;
 
-                TemperatureString = SendTemp.ToString("F1");
+                TemperatureString = SendTemp.ToString("F1", CultureInfo.InvariantCulture);
                 // Pads to five characters, e.g. 5.0 becomes "005.0", sent as "T+005.0".
                 TemperatureString = TemperatureString.PadLeft(5, '0');
 
@@ -499,8 +511,10 @@ namespace ASCOM.OblaRo_Filter_Wheel
         }
         public void SetupDialog()
         {
-            SetupDialogForm F = new SetupDialogForm();
-            F.ShowDialog();
+            using (SetupDialogForm F = new SetupDialogForm())
+            {
+                F.ShowDialog();
+            }
         }
         #endregion
     }

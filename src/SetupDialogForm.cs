@@ -28,9 +28,10 @@ namespace ASCOM.OblaRo_Filter_Wheel
 
             try
             {
-                TextReader reader = new StreamReader("OblaRo_Filter_Wheel_Settings.xml");
-                SettingsObject = (Defaults)serializer.Deserialize(reader);
-                reader.Close();
+                using (TextReader reader = new StreamReader("OblaRo_Filter_Wheel_Settings.xml"))
+                {
+                    SettingsObject = (Defaults)serializer.Deserialize(reader);
+                }
             }
             catch (FileNotFoundException)
             {

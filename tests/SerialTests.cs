@@ -1,4 +1,7 @@
 using System;
+using System.Globalization;
+using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace ASCOM.OblaRo_Filter_Wheel.Tests
@@ -59,6 +62,17 @@ namespace ASCOM.OblaRo_Filter_Wheel.Tests
         }
 
         [Fact]
+        public void AControllerThatAnswersAnotherVersionIsRefusedAndItsPortClosed()
+        {
+            FilterWheel Other = ConnectedWheel.NewWheel("/tmp/ttyOblaRoEcho");
+            int OpenFiles = Directory.GetFileSystemEntries("/proc/self/fd").Length;
+
+            Assert.Throws<IOException>(() => Other.Connected = true);
+            Assert.False(Other.Connected);
+            Assert.Equal(OpenFiles, Directory.GetFileSystemEntries("/proc/self/fd").Length);
+        }
+
+        [Fact]
         public void MovesToASlotRotatesAndZeroes()
         {
             Wheel.Position = 3;
@@ -95,6 +109,21 @@ namespace ASCOM.OblaRo_Filter_Wheel.Tests
             Wheel.Position = 999;
             Assert.Equal(300, Wheel.Position);
             Assert.InRange(Wheel.Position, -1, 3);
+
+            // A culture with a decimal comma changes neither the set-point sent nor the reading.
+            CultureInfo Culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Wheel.Position = 999;
+                Wheel.Position = -153;
+                Wheel.Position = 999;
+                Assert.Equal(-153, Wheel.Position);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = Culture;
+            }
         }
     }
 }
