@@ -1,8 +1,8 @@
 #!/bin/bash
 # bash run.sh test           builds the driver and runs its tests
 # bash run.sh example ARGS   builds the driver and runs the example with ARGS, in this directory
-# Both start the wheel's stand-in on the pseudo-terminal /tmp/ttyOblaRo, and an echo on /tmp/ttyOblaRoEcho,
-# first, and stop them at the end.
+# Both first start the wheel's stand-in on the pseudo-terminal /tmp/ttyOblaRo and an echo on
+# /tmp/ttyOblaRoEcho, and stop them at the end.
 set -e
 root=$(cd "$(dirname "$0")" && pwd)
 packages="mono-devel libmono-system-windows-forms4.0-cil xvfb xauth socat gcc"
