@@ -392,7 +392,7 @@ namespace ASCOM.OblaRo_Filter_Wheel
                     TemperatureOperation = false;
                 }
 
-                short OFFPosition = 0;
+                short FilterPosition = 0;
                 String Reply = "";
 
                 Reply = SendCommand("F?\r", true);
@@ -400,26 +400,26 @@ namespace ASCOM.OblaRo_Filter_Wheel
                 if (Reply.Length == 9) // that's a reply format we're expecting
                 {
                     // -2 marks a nine-character reply that matches none of the known forms.
-                    OFFPosition = -2; // an error
+                    FilterPosition = -2; // an error
                     if (Reply.Equals("Filter: 1", StringComparison.Ordinal))
-                        OFFPosition = 0;
+                        FilterPosition = 0;
                     if (Reply.Equals("Filter: 2", StringComparison.Ordinal))
-                        OFFPosition = 1;
+                        FilterPosition = 1;
                     if (Reply.Equals("Filter: 3", StringComparison.Ordinal))
-                        OFFPosition = 2;
+                        FilterPosition = 2;
                     if (Reply.Equals("Filter: 4", StringComparison.Ordinal))
-                        OFFPosition = 3;
+                        FilterPosition = 3;
                     // "Filter: ?" gives -1, the position value for a wheel whose slot is not
                     // known.
                     if (Reply.Equals("Filter: ?", StringComparison.Ordinal))
-                        OFFPosition = -1;
+                        FilterPosition = -1;
 
-                    if (OFFPosition == -2)
+                    if (FilterPosition == -2)
                     {
                         throw new IOException("Bad reply:\n" + Reply);
                     }
                     else
-                        return OFFPosition;
+                        return FilterPosition;
                 }
                 else
                 {
