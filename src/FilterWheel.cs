@@ -340,7 +340,7 @@ namespace ASCOM.OblaRo_Filter_Wheel
             {
                 // value is in tenths of a degree; it is clamped to -99.9..30.0 degrees before
                 // sending.
-                double SendTemp = Convert.ToDouble(value) / 10.0;
+                double SendTemp = value / 10.0;
                 String Reply;
                 String TemperatureString = "";
 
@@ -432,7 +432,7 @@ namespace ASCOM.OblaRo_Filter_Wheel
                 // tenths of a degree, letting the filter-wheel interface carry temperature.
                 if (TemperatureOperation == true)
                 {
-                    Temperature = Convert.ToInt32(value);
+                    Temperature = value;
                     TemperatureOperation = false;
                     return;
                 }
