@@ -217,15 +217,12 @@ namespace ASCOM.OblaRo_Filter_Wheel
                 {
                     do
                     {
-                        bool connection = Connect();
-
-                        if (connection)
+                        if (Connect())
                         {
 
                             try
                             {
-                                string VResponse = "";
-                                VResponse = SendCommand("V?\r", true);
+                                string VResponse = SendCommand("V?\r", true);
 
                                 // If we haven't thrown a timeoutexception, and we're receiving the correct
                                 // response from the CFW, the serial port is connected.
@@ -305,9 +302,7 @@ namespace ASCOM.OblaRo_Filter_Wheel
             {
                 // 30 is returned when the reply lacks the prefix or its number does not parse.
                 double TFromController = 30;
-                String Reply = "";
-
-                Reply = SendCommand("T?\r", true);
+                String Reply = SendCommand("T?\r", true);
 
                 // Substring throws if the reply is shorter than 17 characters.
                 if (Reply.Substring(0, 17) == "CCD Temperature: ")
@@ -342,7 +337,7 @@ namespace ASCOM.OblaRo_Filter_Wheel
                 // sending.
                 double SendTemp = value / 10.0;
                 String Reply;
-                String TemperatureString = "";
+                String TemperatureString;
 
                 if (SendTemp > 30)
                     SendTemp = 30;
@@ -393,9 +388,7 @@ namespace ASCOM.OblaRo_Filter_Wheel
                 }
 
                 short FilterPosition = 0;
-                String Reply = "";
-
-                Reply = SendCommand("F?\r", true);
+                String Reply = SendCommand("F?\r", true);
 
                 if (Reply.Length == 9) // that's a reply format we're expecting
                 {
